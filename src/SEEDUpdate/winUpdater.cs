@@ -22,7 +22,7 @@ namespace SEEDUpdate
 			this.DestroyEvent += new Gtk.DestroyEventHandler (this.md_Destroy);
             Build();
             _updater = new Updater(this);
-            APPLICATION_ROOT = Environment.OSVersion.Platform == PlatformID.MacOSX || Environment.OSVersion.Platform == PlatformID.Unix ? EscapePath(Path.GetDirectoryName(Assembly.GetEntryAssembly().Location)) : EscapePath(Environment.CurrentDirectory);
+            APPLICATION_ROOT = Environment.OSVersion.Platform == PlatformID.MacOSX || Environment.OSVersion.Platform == PlatformID.Unix ? EscapePath(System.IO.Path.GetDirectoryName(Assembly.GetEntryAssembly().Location)) : EscapePath(Environment.CurrentDirectory);
         }
         string EscapePath(string input)
         {
@@ -83,10 +83,10 @@ namespace SEEDUpdate
             _updater.Log("Validating security files...");
             //Grab the secure version.
             bool result = true;
-            if (Directory.Exists(APPLICATION_ROOT + Path.DirectorySeparatorChar + "uptempjrvw7n30"))
+            if (Directory.Exists(APPLICATION_ROOT + System.IO.Path.DirectorySeparatorChar + "uptempjrvw7n30"))
             {
                 PribeVex.Seed.Version securevData = _updater.GetSecurityVersion();
-                PribeVex.Seed.Version localData = _updater.GenerateLocalVersion(APPLICATION_ROOT + Path.DirectorySeparatorChar + "uptempjrvw7n30", null, null);
+                PribeVex.Seed.Version localData = _updater.GenerateLocalVersion(APPLICATION_ROOT + System.IO.Path.DirectorySeparatorChar + "uptempjrvw7n30", null, null);
                 foreach (VersionedFile sdata in securevData.Files)
                 {
                     foreach (VersionedFile tFile in localData.Files)
@@ -113,9 +113,9 @@ namespace SEEDUpdate
                                 _updater.Log("temporary checksum: " + Convert.ToBase64String(tFile.CheckSum));
                                 _updater.Log("---");
                                 //get the full path.
-                                if (File.Exists(APPLICATION_ROOT + Path.DirectorySeparatorChar + "uptempjrvw7n30" + Path.DirectorySeparatorChar + tFile.File))
+                                if (File.Exists(APPLICATION_ROOT + System.IO.Path.DirectorySeparatorChar + "uptempjrvw7n30" + System.IO.Path.DirectorySeparatorChar + tFile.File))
                                 {
-                                    File.Delete(APPLICATION_ROOT + Path.DirectorySeparatorChar + "uptempjrvw7n30" + Path.DirectorySeparatorChar + tFile.File);
+                                    File.Delete(APPLICATION_ROOT + System.IO.Path.DirectorySeparatorChar + "uptempjrvw7n30" + System.IO.Path.DirectorySeparatorChar + tFile.File);
                                 }
                                 result = false;
                             }
@@ -251,26 +251,26 @@ namespace SEEDUpdate
 
 		public ProcessStartInfo GetSEEDStartInfo()
 		{
-			_updater.Log(APPLICATION_ROOT + Path.DirectorySeparatorChar + "SEED_Universal.app");
+			_updater.Log(APPLICATION_ROOT + System.IO.Path.DirectorySeparatorChar + "SEED_Universal.app");
 			switch (Environment.OSVersion.Platform)
 			{
 				case PlatformID.Unix:
-                    return new ProcessStartInfo(APPLICATION_ROOT + Path.DirectorySeparatorChar +
+                    return new ProcessStartInfo(APPLICATION_ROOT + System.IO.Path.DirectorySeparatorChar +
                                                 "SEED_Universal.app" +
-                                                Path.DirectorySeparatorChar + "Contents" + Path.DirectorySeparatorChar + "MacOS" + Path.DirectorySeparatorChar + "SEED_Universal")
+                                                System.IO.Path.DirectorySeparatorChar + "Contents" + System.IO.Path.DirectorySeparatorChar + "MacOS" + System.IO.Path.DirectorySeparatorChar + "SEED_Universal")
 					{ UseShellExecute = false };
 				case PlatformID.MacOSX:
-                    return new ProcessStartInfo(APPLICATION_ROOT + Path.DirectorySeparatorChar +
+                    return new ProcessStartInfo(APPLICATION_ROOT + System.IO.Path.DirectorySeparatorChar +
                                                 "SEED_Universal.app" +
-                                                Path.DirectorySeparatorChar + "Contents" + Path.DirectorySeparatorChar + "MacOS" + Path.DirectorySeparatorChar + "SEED_Universal")
+                                                System.IO.Path.DirectorySeparatorChar + "Contents" + System.IO.Path.DirectorySeparatorChar + "MacOS" + System.IO.Path.DirectorySeparatorChar + "SEED_Universal")
 					{ UseShellExecute = false };
 				case PlatformID.Win32S:
 				case PlatformID.Win32Windows:
 				case PlatformID.Win32NT:
 				case PlatformID.WinCE:
-                    return new ProcessStartInfo(APPLICATION_ROOT + Path.DirectorySeparatorChar + "SEED_app.exe") { UseShellExecute = false };
+                    return new ProcessStartInfo(APPLICATION_ROOT + System.IO.Path.DirectorySeparatorChar + "SEED_app.exe") { UseShellExecute = false };
 				default:
-                    return new ProcessStartInfo(APPLICATION_ROOT + Path.DirectorySeparatorChar + "SEED_app.exe") { UseShellExecute = false };
+                    return new ProcessStartInfo(APPLICATION_ROOT + System.IO.Path.DirectorySeparatorChar + "SEED_app.exe") { UseShellExecute = false };
 			}
 		}
 
