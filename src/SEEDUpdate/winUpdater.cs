@@ -163,7 +163,9 @@ namespace SEEDUpdate
                 }
                 else if(args[0] == "serv")
                 {
-                    System.Environment.Exit(0);
+                    Gtk.Application.Invoke(delegate {
+                        System.Environment.Exit(0);
+                    });
                 }
                 else if(args.Length == 4 && args[0] == "gen")
                 {
