@@ -101,6 +101,7 @@ namespace SEEDUpdate
 
 		public void Log(String line)
 		{
+			File.AppendAllText(PribeVex.Seed.Updater.APPLICATION_ROOT + Path.DirectorySeparatorChar + "log.txt", line + Environment.NewLine);
 		}
 
 		public void BeginUpdateQueue()

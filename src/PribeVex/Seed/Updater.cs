@@ -18,7 +18,7 @@ namespace PribeVex.Seed
 		const string UPDATE_FILE = "update.dat";
         const string UPDATE_URL = "http://devupdate.example/";
         const string SECURITY_URL = "http://devsecurity.example/";
-		static string APPLICATION_ROOT;
+		internal static string APPLICATION_ROOT;
 		
         SEEDUpdate.winUpdater _window;
 
