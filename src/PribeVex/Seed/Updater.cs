@@ -634,7 +634,7 @@ namespace PribeVex.Seed
                     if (old.File.ToLower() == file.File.ToLower()) ood = old;
                 }
                 if (ood == null) changes.Add(new ChangeData(null, file)); //UTP but not UTD
-                else if (file.CheckSum != ((VersionedFile)ood).CheckSum) changes.Add(new ChangeData((VersionedFile)ood, file)); //UTD and outdated.
+                else if (Convert.ToBase64String(file.CheckSum) != Convert.ToBase64String(((VersionedFile)ood).CheckSum)) changes.Add(new ChangeData((VersionedFile)ood, file)); //UTD and outdated.
             }
 
             foreach (VersionedFile file in v_old.Files)
