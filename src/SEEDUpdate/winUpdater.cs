@@ -190,7 +190,9 @@ namespace SEEDUpdate
                     Gtk.Application.Invoke(delegate {
                         UpdateStatusLabel("Done!");
                     });
-                    System.Environment.Exit(0);
+                    Gtk.Application.Invoke(delegate {
+                        System.Environment.Exit(0);
+                    });
                 }
                 else
                 {
