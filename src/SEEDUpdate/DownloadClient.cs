@@ -3,6 +3,7 @@ using System.Net;
 using System.ComponentModel;
 using System.IO;
 using System.Collections.Generic;
+using System.Runtime.Serialization;
 using System.Runtime.Serialization.Formatters.Binary;
 namespace SEEDUpdate
 {
@@ -15,6 +16,23 @@ namespace SEEDUpdate
         {
             LocalDirectory = localDirectory;
             RemoteDirectory = remoteDirectory;
+        }
+    }
+
+    /// <summary>
+    /// Lets the version data name only the types that a <see cref="PribeVex.Seed.Version"/> is made of,
+    /// whichever build of SEEDUpdate wrote it.
+    /// </summary>
+    class VersionBinder : SerializationBinder
+    {
+        public override Type BindToType(string assemblyName, string typeName)
+        {
+            foreach (Type type in new Type[] { typeof(PribeVex.Seed.Version), typeof(PribeVex.Seed.VersionedFile), typeof(List<PribeVex.Seed.VersionedFile>) })
+            {
+                if (typeName.Split(',')[0] == type.FullName.Split(',')[0])
+                    return type;
+            }
+            throw new SerializationException("Unexpected type in the version data: " + typeName);
         }
     }
 
@@ -50,6 +68,7 @@ namespace SEEDUpdate
                 using (MemoryStream _memStream = new MemoryStream(_downloadedData))
                 {
                     BinaryFormatter _binFormatter = new BinaryFormatter();
+                    _binFormatter.Binder = new VersionBinder();
                     return (PribeVex.Seed.Version)_binFormatter.Deserialize(_memStream);
                 }
             }
