@@ -141,6 +141,11 @@ namespace SEEDUpdate.Tests
             Assert.AreEqual("old", File.ReadAllText(Path.Combine(app, "a.txt")));
             Assert.IsFalse(File.Exists(Path.Combine(app, "b.txt")));
             StringAssert.Contains("There was an error updating one or more files!", File.ReadAllText(Path.Combine(app, "log.txt")));
+            // ins with the downloads already in place: the dialog comes before anything is installed or started.
+            string ins = LayOut(true, "a.txt", "old", "uptempjrvw7n30/a.txt", "alpha", "uptempjrvw7n30/b.txt", "beta", "uptempjrvw7n30/sub/c.txt", "gamma");
+            Run(ins, "There was an error updating one or more files!", "ins");
+            Assert.IsFalse(File.Exists(Path.Combine(ins, "b.txt")));
+            Assert.IsFalse(File.Exists(Path.Combine(ins, "seed_started.txt")));
         }
 
         [Test]

@@ -229,6 +229,8 @@ namespace SEEDUpdate
 					md.Destroy();
                     System.Environment.Exit(0);
                 });
+                //The dialog ends the program: go no further.
+                System.Threading.Thread.Sleep(System.Threading.Timeout.Infinite);
 			}
 			else
 			{
