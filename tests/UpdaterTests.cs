@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Runtime.InteropServices;
 using System.Runtime.Serialization;
 using System.Runtime.Serialization.Formatters.Binary;
 using System.Security.Cryptography;
@@ -166,7 +167,7 @@ namespace SEEDUpdate.Tests
         {
             _proxy = "http://127.0.0.1:" + FreePort();
             string app = LayOut(true, "a.txt", "old");
-            Run(app, "ADDING VERSIONED FILE: a.txt");
+            Assert.AreEqual(0, Run(app, "ADDING VERSIONED FILE: a.txt"));
             Assert.AreEqual("old", File.ReadAllText(Path.Combine(app, "a.txt")));
             Assert.IsFalse(Directory.Exists(Path.Combine(app, "uptempjrvw7n30")));
             StringAssert.Contains("Connection refused", File.ReadAllText(Path.Combine(app, "log.txt")));
@@ -196,8 +197,9 @@ namespace SEEDUpdate.Tests
         }
 
         /// <summary>
-        /// Runs SEEDUpdate.exe in the folder through the current proxy until it exits, or until log.txt holds
-        /// <paramref name="until"/>, or 30 seconds have passed; returns its exit code, or -1 where it was ended.
+        /// Runs SEEDUpdate.exe in the folder through the current proxy until it exits, or 30 seconds have passed;
+        /// once log.txt holds <paramref name="until"/>, closes its windows as a user would and gives it 5 seconds.
+        /// Returns its exit code, or -1 where it was ended.
         /// </summary>
         int Run(string folder, string until, params string[] args)
         {
@@ -211,12 +213,61 @@ namespace SEEDUpdate.Tests
                     if (child.HasExited)
                         return child.ExitCode;
                     if (until != null && File.Exists(log) && File.ReadAllText(log).Contains(until))
+                    {
+                        CloseWindows();
+                        if (child.WaitForExit(5000))
+                            return child.ExitCode;
                         break;
+                    }
                 }
                 child.Kill();
                 child.WaitForExit();
                 return -1;
             }
+        }
+
+        [DllImport("libX11.so.6")]
+        static extern IntPtr XOpenDisplay(IntPtr name);
+        [DllImport("libX11.so.6")]
+        static extern IntPtr XDefaultRootWindow(IntPtr display);
+        [DllImport("libX11.so.6")]
+        static extern int XQueryTree(IntPtr display, IntPtr window, out IntPtr root, out IntPtr parent, out IntPtr children, out int count);
+        [DllImport("libX11.so.6")]
+        static extern IntPtr XInternAtom(IntPtr display, string name, bool onlyIfExists);
+        [DllImport("libX11.so.6")]
+        static extern int XSendEvent(IntPtr display, IntPtr window, bool propagate, IntPtr mask, ref ClientMessage message);
+        [DllImport("libX11.so.6")]
+        static extern int XFree(IntPtr data);
+        [DllImport("libX11.so.6")]
+        static extern int XCloseDisplay(IntPtr display);
+
+        [StructLayout(LayoutKind.Sequential, Size = 192)]
+        struct ClientMessage
+        {
+            public int Type;
+            public IntPtr Serial;
+            public bool SendEvent;
+            public IntPtr Display, Window, MessageType;
+            public int Format;
+            public IntPtr Protocol, Time;
+        }
+
+        /// <summary>
+        /// Sends WM_DELETE_WINDOW to each top-level window on the display, as a window manager does when the
+        /// user closes a window.
+        /// </summary>
+        static void CloseWindows()
+        {
+            IntPtr display = XOpenDisplay(IntPtr.Zero), root, parent, children;
+            int count;
+            XQueryTree(display, XDefaultRootWindow(display), out root, out parent, out children, out count);
+            for (int i = 0; i < count; i++)
+            {
+                ClientMessage message = new ClientMessage { Type = 33, Window = Marshal.ReadIntPtr(children, i * IntPtr.Size), MessageType = XInternAtom(display, "WM_PROTOCOLS", false), Format = 32, Protocol = XInternAtom(display, "WM_DELETE_WINDOW", false) };
+                XSendEvent(display, message.Window, false, IntPtr.Zero, ref message);
+            }
+            XFree(children);
+            XCloseDisplay(display);
         }
 
         static int FreePort()

@@ -19,7 +19,7 @@ namespace SEEDUpdate
         Gtk.Label lblVersion;
         public winUpdater() : base(Gtk.WindowType.Toplevel)
         {
-			this.DestroyEvent += new Gtk.DestroyEventHandler (this.md_Destroy);
+			this.DeleteEvent += delegate { this.md_Destroy(this, null); };
             Build();
             _updater = new Updater(this);
             APPLICATION_ROOT = Environment.OSVersion.Platform == PlatformID.MacOSX || Environment.OSVersion.Platform == PlatformID.Unix ? EscapePath(System.IO.Path.GetDirectoryName(Assembly.GetEntryAssembly().Location)) : EscapePath(Environment.CurrentDirectory);
