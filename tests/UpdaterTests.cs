@@ -150,6 +150,15 @@ namespace SEEDUpdate.Tests
         }
 
         [Test]
+        public void FailedCopyKeepsTheDownloadsForTheNextRun()
+        {
+            string app = LayOut(true, "a.txt", "old", "sub", "a file where the release has a folder");
+            Assert.AreEqual(0, Run(app, null));
+            Assert.AreEqual("alpha", File.ReadAllText(Path.Combine(app, "a.txt")));
+            Assert.AreEqual("gamma", File.ReadAllText(Path.Combine(app, "uptempjrvw7n30/sub/c.txt")));
+        }
+
+        [Test]
         public void EntryOutsideTheUpdateFolderIsSkipped()
         {
             Version version = new Version();

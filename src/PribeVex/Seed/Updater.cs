@@ -358,6 +358,7 @@ namespace PribeVex.Seed
                 Environment.Exit(0);
             }
             Log(APPLICATION_ROOT + Path.DirectorySeparatorChar + "uptempjrvw7n30");
+            bool copied = true;
             if (Directory.Exists(APPLICATION_ROOT + Path.DirectorySeparatorChar + "uptempjrvw7n30"))
             {
 
@@ -383,6 +384,7 @@ namespace PribeVex.Seed
                         catch (Exception ex)
                         {
                             Log(ex.ToString());
+                            copied = false;
                         }
 
                     }
@@ -406,6 +408,7 @@ namespace PribeVex.Seed
                     catch (Exception ex)
                     {
                         Log(ex.ToString());
+                        copied = false;
                     }
                     count++;
                     float progress = (float)count / (float)total;
@@ -420,9 +423,10 @@ namespace PribeVex.Seed
                 Application.Invoke(delegate(object sender, EventArgs args)
                            { _window.UpdateTotalLabel("Removing Temporary Directory..."); });
 
-                Log("Deleting temporary Directory: " + APPLICATION_ROOT + Path.DirectorySeparatorChar + "uptempjrvw7n30w");
-                if (Directory.Exists(APPLICATION_ROOT + Path.DirectorySeparatorChar + "uptempjrvw7n30"))
+                //Keep what could not be copied for the next run.
+                if (copied && Directory.Exists(APPLICATION_ROOT + Path.DirectorySeparatorChar + "uptempjrvw7n30"))
                 {
+                    Log("Deleting temporary Directory: " + APPLICATION_ROOT + Path.DirectorySeparatorChar + "uptempjrvw7n30w");
                     Directory.Delete(APPLICATION_ROOT + Path.DirectorySeparatorChar + "uptempjrvw7n30", true);
                 }
                 Application.Invoke(delegate(object sender, EventArgs args)
