@@ -150,6 +150,32 @@ namespace SEEDUpdate.Tests
         }
 
         [Test]
+        public void FailedDownloadsAreLoggedAndInstallNothing()
+        {
+            Version version;
+            using (FileStream stream = File.OpenRead(_published))
+                version = (Version)new BinaryFormatter().Deserialize(stream);
+            for (int i = 0; i < version.Files.Count; i++)
+            {
+                VersionedFile file = version.Files[i];
+                if (file.File == "a.txt") file.remoteURI = Files + "/missing.txt";
+                if (file.File == "b.txt") file.remoteURI = "files/b.txt";
+                version.Files[i] = file;
+            }
+            foreach (string data in new[] { UpdateData, SecurityData })
+                using (FileStream stream = File.Create(data))
+                    new BinaryFormatter().Serialize(stream, version);
+            string app = LayOut(true, "a.txt", "old");
+            Run(app, "There was an error updating one or more files!");
+            string log = File.ReadAllText(Path.Combine(app, "log.txt"));
+            StringAssert.Contains("(404) File not found", log);
+            StringAssert.Contains("Invalid URI", log);
+            StringAssert.Contains("There was an error updating one or more files!", log);
+            Assert.AreEqual("old", File.ReadAllText(Path.Combine(app, "a.txt")));
+            Assert.IsFalse(File.Exists(Path.Combine(app, "sub/c.txt")));
+        }
+
+        [Test]
         public void FailedCopyKeepsTheDownloadsForTheNextRun()
         {
             string app = LayOut(true, "a.txt", "old", "sub", "a file where the release has a folder");

@@ -42,6 +42,7 @@ namespace SEEDUpdate
         winUpdater _window;
         List<Download> _queue = new List<Download>();
         int _totalFiles = 0;
+        bool _failed = false;
         #endregion
         #region Constructor
 
@@ -114,7 +115,7 @@ namespace SEEDUpdate
             }
             catch (Exception ex)
             {
-                Log(ex.Message);
+                wc_DownloadFileCompleted(this, new AsyncCompletedEventArgs(ex, false, null));
             }
         }
 
@@ -161,7 +162,7 @@ namespace SEEDUpdate
                 });
                 Log("End of Download Queue");
                 //End of queue!
-                _window.EndOfQueue_Callback();
+                _window.EndOfQueue_Callback(!_failed);
                 Gtk.Application.Invoke(delegate {
                     _window.UpdateTotalProgress(1f);
                 });
@@ -170,6 +171,11 @@ namespace SEEDUpdate
 
         private void wc_DownloadFileCompleted(object sender, AsyncCompletedEventArgs e)
         {
+            if (e.Error != null)
+            {
+                Log(e.Error.Message);
+                _failed = true;
+            }
             _queue.RemoveAt(0);
             Gtk.Application.Invoke(delegate {
                 _window.UpdateCurrentLabel("File Complete...");

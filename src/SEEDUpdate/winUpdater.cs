@@ -203,13 +203,13 @@ namespace SEEDUpdate
         /// <summary>
         /// Will run the security check.
         /// </summary>
-		public void EndOfQueue_Callback()
+		public void EndOfQueue_Callback(bool downloaded = true)
 		{
             Gtk.Application.Invoke(delegate {
                 UpdateTotalLabel("[Security] Validating Files...");
             });
             //Run the security checks.
-			if (!this.RunSecurityCheck())
+			if (!this.RunSecurityCheck() || !downloaded)
 			{
                 Gtk.Application.Invoke(delegate {
                     UpdateTotalLabel("ERROR!");
