@@ -136,7 +136,7 @@ namespace SEEDUpdate
             {
                 try
                 {
-					this.Show();
+					_updater.ShowWindow();
                     _updater.RunUpdate(null);
                 }
                 catch(Exception ex)
@@ -150,7 +150,7 @@ namespace SEEDUpdate
                 {
                     try
                     {
-						this.Show();
+						_updater.ShowWindow();
                         _updater.RunUpdate(null);
                         this.EndOfQueue_Callback();
                     }
