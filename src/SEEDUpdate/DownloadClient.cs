@@ -63,14 +63,16 @@ namespace SEEDUpdate
             try
             {
 
-                WebClient _webClient = new WebClient();
-                _webClient.Credentials = new System.Net.NetworkCredential("autoupdater", "UPDATE_SERVER_PASSWORD");
-                byte[] _downloadedData = _webClient.DownloadData(new Uri(uri));
-                using (MemoryStream _memStream = new MemoryStream(_downloadedData))
+                using (WebClient _webClient = new WebClient())
                 {
-                    BinaryFormatter _binFormatter = new BinaryFormatter();
-                    _binFormatter.Binder = new VersionBinder();
-                    return (PribeVex.Seed.Version)_binFormatter.Deserialize(_memStream);
+                    _webClient.Credentials = new System.Net.NetworkCredential("autoupdater", "UPDATE_SERVER_PASSWORD");
+                    byte[] _downloadedData = _webClient.DownloadData(new Uri(uri));
+                    using (MemoryStream _memStream = new MemoryStream(_downloadedData))
+                    {
+                        BinaryFormatter _binFormatter = new BinaryFormatter();
+                        _binFormatter.Binder = new VersionBinder();
+                        return (PribeVex.Seed.Version)_binFormatter.Deserialize(_memStream);
+                    }
                 }
             }
             catch (System.Net.WebException e)
