@@ -96,11 +96,16 @@ namespace SEEDUpdate.Tests
         }
 
         [Test]
-        public void InsOnUpToDateFolderStartsSeed()
+        public void UpToDateFolderStartsSeed()
         {
             string app = LayOut(true, "a.txt", "alpha", "b.txt", "beta", "sub/c.txt", "gamma");
             Assert.AreEqual(0, Run(app, null, "ins"));
             Assert.IsTrue(File.Exists(Path.Combine(app, "seed_started.txt")));
+            string exact = LayOut(true, "a.txt", "alpha");
+            Assert.AreEqual(0, Run(exact, null, "gen", exact, UpdateData, Files));
+            File.Copy(UpdateData, SecurityData, true);
+            Assert.AreEqual(0, Run(exact, null));
+            Assert.IsTrue(File.Exists(Path.Combine(exact, "seed_started.txt")));
         }
 
         [Test]

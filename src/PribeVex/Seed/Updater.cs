@@ -56,8 +56,8 @@ namespace PribeVex.Seed
                 if (changes.Count > 0)
                 {
                     PrepareUpdateQueue(changes);
-                    _client.BeginUpdateQueue();
                 }
+                _client.BeginUpdateQueue();
             }
 
 		}
