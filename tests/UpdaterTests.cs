@@ -80,7 +80,7 @@ namespace SEEDUpdate.Tests
             string app = LayOut(true, "ignore.txt", "log.txt\nskip.txt\n-d saves\n");
             string root = LayOut(false, "a.txt", "alpha", "sub/c.txt", "gamma", "skip.txt", "x", "saves/s.txt", "x");
             string output = Path.Combine(app, "out.dat");
-            Assert.AreEqual(0, Run(app, null, "gen", root, output, "http://host/files"));
+            Assert.AreEqual(0, Run(app, null, "gen", Path.Combine("..", Path.GetFileName(root)), output, "http://host/files"));
             Version version;
             using (FileStream stream = File.OpenRead(output))
                 version = (Version)new BinaryFormatter().Deserialize(stream);

@@ -173,7 +173,7 @@ namespace SEEDUpdate
                     /*
                      * gen [appRootPath] [output destination] [version]
                      */
-                    APPLICATION_ROOT = args[1];
+                    APPLICATION_ROOT = System.IO.Path.GetFullPath(args[1]);
                     Gtk.Application.Invoke(delegate {
                         UpdateTotalLabel("Creating Current Version Data");
                     });
