@@ -138,17 +138,21 @@ namespace SEEDUpdate.Tests
         [Test]
         public void SecurityMismatchDeletesTheDownloadAndInstallsNothing()
         {
-            string tampered = LayOut(false, "a.txt", "tampered", "b.txt", "beta", "sub/c.txt", "gamma");
+            string files = Path.Combine(_www, "devupdate.example/files");
+            File.WriteAllText(Path.Combine(files, "SEEDUpdater_mac.exe"), "mac");
+            Assert.AreEqual(0, Run(LayOut(true), null, "gen", files, UpdateData, Files));
+            string tampered = LayOut(false, "a.txt", "tampered", "b.txt", "beta", "sub/c.txt", "gamma", "SEEDUpdater_mac.exe", "tampered");
             Assert.AreEqual(0, Run(LayOut(true), null, "gen", tampered, SecurityData, Files));
-            string app = LayOut(true, "a.txt", "old");
+            string app = LayOut(true, "a.txt", "old", "SEEDUpdater_mac.exe", "old");
             Run(app, "There was an error updating one or more files!");
             Assert.IsFalse(File.Exists(Path.Combine(app, "uptempjrvw7n30/a.txt")));
+            Assert.IsFalse(File.Exists(Path.Combine(app, "uptempjrvw7n30/SEEDUpdater_mac_7482nd83n282ms091n.exe")));
             Assert.IsTrue(File.Exists(Path.Combine(app, "uptempjrvw7n30/b.txt")));
             Assert.AreEqual("old", File.ReadAllText(Path.Combine(app, "a.txt")));
             Assert.IsFalse(File.Exists(Path.Combine(app, "b.txt")));
             StringAssert.Contains("There was an error updating one or more files!", File.ReadAllText(Path.Combine(app, "log.txt")));
             // ins with the downloads already in place: the dialog comes before anything is installed or started.
-            string ins = LayOut(true, "a.txt", "old", "uptempjrvw7n30/a.txt", "alpha", "uptempjrvw7n30/b.txt", "beta", "uptempjrvw7n30/sub/c.txt", "gamma");
+            string ins = LayOut(true, "a.txt", "old", "uptempjrvw7n30/a.txt", "alpha", "uptempjrvw7n30/b.txt", "beta", "uptempjrvw7n30/sub/c.txt", "gamma", "uptempjrvw7n30/SEEDUpdater_mac.exe", "mac");
             Run(ins, "There was an error updating one or more files!", "ins");
             Assert.IsFalse(File.Exists(Path.Combine(ins, "b.txt")));
             Assert.IsFalse(File.Exists(Path.Combine(ins, "seed_started.txt")));

@@ -96,9 +96,9 @@ namespace SEEDUpdate
                         {
                             secureFile = tFile.File.Replace("SEEDUpdate_7482nd83n282ms091n.exe", "SEEDUpdate.exe");
                         }
-                        if (tFile.File.Contains("SEEDUpdate_7482nd83n282ms091n.exe"))
+                        if (tFile.File.Contains("SEEDUpdater_mac_7482nd83n282ms091n.exe"))
                         {
-                            secureFile = tFile.File.Replace("SEEDUpdate_7482nd83n282ms091n.exe", "SEEDUpdate.exe");
+                            secureFile = tFile.File.Replace("SEEDUpdater_mac_7482nd83n282ms091n.exe", "SEEDUpdater_mac.exe");
                         }
                         if (secureFile == sdata.File)
                         {
