@@ -305,9 +305,10 @@ namespace SEEDUpdate.Tests
             IntPtr display = XOpenDisplay(IntPtr.Zero), root, parent, children;
             int count;
             XQueryTree(display, XDefaultRootWindow(display), out root, out parent, out children, out count);
+            ClientMessage message = new ClientMessage { Type = 33, MessageType = XInternAtom(display, "WM_PROTOCOLS", false), Format = 32, Protocol = XInternAtom(display, "WM_DELETE_WINDOW", false) };
             for (int i = 0; i < count; i++)
             {
-                ClientMessage message = new ClientMessage { Type = 33, Window = Marshal.ReadIntPtr(children, i * IntPtr.Size), MessageType = XInternAtom(display, "WM_PROTOCOLS", false), Format = 32, Protocol = XInternAtom(display, "WM_DELETE_WINDOW", false) };
+                message.Window = Marshal.ReadIntPtr(children, i * IntPtr.Size);
                 XSendEvent(display, message.Window, false, IntPtr.Zero, ref message);
             }
             XFree(children);
