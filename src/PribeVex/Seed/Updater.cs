@@ -342,16 +342,16 @@ namespace PribeVex.Seed
                                { _window.UpdateTotalProgress(0f); });
             ShowWindow();
             int totalSEED = 0;
-            Process[] rawr = Process.GetProcessesByName("SEED_app");
-            totalSEED = totalSEED + rawr.Length;
-            rawr = Process.GetProcessesByName("SEED_Universal");
-            totalSEED = totalSEED + rawr.Length;
-            rawr = Process.GetProcessesByName("SEED_Universal.app");
-            totalSEED = totalSEED + rawr.Length;
-            rawr = Process.GetProcessesByName("SEED_app.exe");
-            totalSEED = totalSEED + rawr.Length;
-            rawr = Process.GetProcessesByName("SEED_x86_64");
-            totalSEED = totalSEED + rawr.Length;
+            Process[] processes = Process.GetProcessesByName("SEED_app");
+            totalSEED = totalSEED + processes.Length;
+            processes = Process.GetProcessesByName("SEED_Universal");
+            totalSEED = totalSEED + processes.Length;
+            processes = Process.GetProcessesByName("SEED_Universal.app");
+            totalSEED = totalSEED + processes.Length;
+            processes = Process.GetProcessesByName("SEED_app.exe");
+            totalSEED = totalSEED + processes.Length;
+            processes = Process.GetProcessesByName("SEED_x86_64");
+            totalSEED = totalSEED + processes.Length;
             if (totalSEED != 0) 
             {
                 Process.Start(GetSEEDStartInfo());
@@ -368,18 +368,17 @@ namespace PribeVex.Seed
 
                     foreach (string newPath in Directory.GetFiles(dirPath))
                     {
-                        string temp = "uptempjrvw7n30";
-                        string a = dirPath.Substring((APPLICATION_ROOT).Length + temp.Length + 1) + Path.DirectorySeparatorChar + Path.GetFileName(newPath);
-                        Log(a);
+                        string relativePath = dirPath.Substring(APPLICATION_ROOT.Length + "uptempjrvw7n30".Length + 1) + Path.DirectorySeparatorChar + Path.GetFileName(newPath);
+                        Log(relativePath);
                         try
                         {
-                            if (!Directory.Exists(Path.GetDirectoryName(APPLICATION_ROOT + Path.DirectorySeparatorChar + a)))
+                            if (!Directory.Exists(Path.GetDirectoryName(APPLICATION_ROOT + Path.DirectorySeparatorChar + relativePath)))
                             {
-                                Log("Creating Directory: " + Path.GetDirectoryName(APPLICATION_ROOT + Path.DirectorySeparatorChar + a));
-                                Directory.CreateDirectory(Path.GetDirectoryName(APPLICATION_ROOT + Path.DirectorySeparatorChar + a));
+                                Log("Creating Directory: " + Path.GetDirectoryName(APPLICATION_ROOT + Path.DirectorySeparatorChar + relativePath));
+                                Directory.CreateDirectory(Path.GetDirectoryName(APPLICATION_ROOT + Path.DirectorySeparatorChar + relativePath));
                             }
-                            Log("Copying: " + APPLICATION_ROOT + Path.DirectorySeparatorChar + a);
-                            File.Copy(newPath, APPLICATION_ROOT + Path.DirectorySeparatorChar + a, true);
+                            Log("Copying: " + APPLICATION_ROOT + Path.DirectorySeparatorChar + relativePath);
+                            File.Copy(newPath, APPLICATION_ROOT + Path.DirectorySeparatorChar + relativePath, true);
                         }
                         catch (Exception ex)
                         {
@@ -578,24 +577,24 @@ namespace PribeVex.Seed
                 }
             }
             
-            foreach (string Path in Directory.GetFiles(path))
+            foreach (string filePath in Directory.GetFiles(path))
             {
                 try
                 {
-                    string rawr = System.IO.Path.GetFileName(Path);
+                    string fileName = Path.GetFileName(filePath);
                     string remoteURI = null;
                     if (uriReplace != null)
                     {
 
-                        string end = System.IO.Path.GetFileName(Path);
+                        string end = Path.GetFileName(filePath);
                         remoteURI = EscapeURI(uriReplace + "/" + end);
                     }
-                    VersionedFile vf = new VersionedFile(EscapePath(rawr), GenerateCheckSum(EscapePath(path + System.IO.Path.DirectorySeparatorChar + System.IO.Path.GetFileName(Path))), remoteURI);
+                    VersionedFile vf = new VersionedFile(EscapePath(fileName), GenerateCheckSum(EscapePath(path + Path.DirectorySeparatorChar + Path.GetFileName(filePath))), remoteURI);
                     if (vf.CheckSum != null)
                     {
-                        if (!ignore.Contains(path + System.IO.Path.DirectorySeparatorChar + System.IO.Path.GetFileName(Path)))
+                        if (!ignore.Contains(path + Path.DirectorySeparatorChar + Path.GetFileName(filePath)))
                         {
-                            Log("ADDING VERSIONED FILE: " + rawr);
+                            Log("ADDING VERSIONED FILE: " + fileName);
                             ver.Files.Add(vf);
                         }
                     }
