@@ -642,12 +642,12 @@ namespace PribeVex.Seed
 
             foreach (VersionedFile file in v_old.Files)
             {
-                bool found = true;
-                foreach (VersionedFile old in v_new.Files)
+                bool removed = true;
+                foreach (VersionedFile newFile in v_new.Files)
                 {
-                    if (old.File.ToLower() == file.File.ToLower()) found = false;
+                    if (newFile.File.ToLower() == file.File.ToLower()) removed = false;
                 }
-                if (found) changes.Add(new ChangeData(file, null)); //OOD but not UTD
+                if (removed) changes.Add(new ChangeData(file, null)); //OOD but not UTD
             }
             return changes;
         }
