@@ -187,7 +187,7 @@ namespace SEEDUpdate
             });
 
             int completed = _totalFiles - _queue.Count;
-            float completedRatio = (float)completed / (float)_totalFiles;
+            float completedRatio = (float)completed / _totalFiles;
             Gtk.Application.Invoke(delegate {
                 _window.UpdateTotalProgress(completedRatio);
             });
@@ -196,7 +196,7 @@ namespace SEEDUpdate
 
         private void wc_DownloadProgressChanged(object sender, DownloadProgressChangedEventArgs e)
         {
-            float completedRatio = ((float)e.ProgressPercentage / (float)100);
+            float completedRatio = e.ProgressPercentage / 100f;
             Gtk.Application.Invoke(delegate {
                 _window.UpdateCurrentProgress(completedRatio);
             });

@@ -410,7 +410,7 @@ namespace PribeVex.Seed
                         copied = false;
                     }
                     count++;
-                    float progress = (float)count / (float)total;
+                    float progress = (float)count / total;
                     Application.Invoke(delegate(object sender, EventArgs args)
                                        { _window.UpdateTotalProgress(progress); });
 
