@@ -63,15 +63,15 @@ namespace SEEDUpdate
             try
             {
 
-                using (WebClient _webClient = new WebClient())
+                using (WebClient webClient = new WebClient())
                 {
-                    _webClient.Credentials = new System.Net.NetworkCredential("autoupdater", "UPDATE_SERVER_PASSWORD");
-                    byte[] _downloadedData = _webClient.DownloadData(new Uri(uri));
-                    using (MemoryStream _memStream = new MemoryStream(_downloadedData))
+                    webClient.Credentials = new System.Net.NetworkCredential("autoupdater", "UPDATE_SERVER_PASSWORD");
+                    byte[] downloadedData = webClient.DownloadData(new Uri(uri));
+                    using (MemoryStream memStream = new MemoryStream(downloadedData))
                     {
-                        BinaryFormatter _binFormatter = new BinaryFormatter();
-                        _binFormatter.Binder = new VersionBinder();
-                        return (PribeVex.Seed.Version)_binFormatter.Deserialize(_memStream);
+                        BinaryFormatter binFormatter = new BinaryFormatter();
+                        binFormatter.Binder = new VersionBinder();
+                        return (PribeVex.Seed.Version)binFormatter.Deserialize(memStream);
                     }
                 }
             }
@@ -104,16 +104,16 @@ namespace SEEDUpdate
                     _window.UpdateCurrentProgress(0f);
                 });
 
-                WebClient _webClient = new WebClient();
-                _webClient.Credentials = new System.Net.NetworkCredential("autoupdater", "UPDATE_SERVER_PASSWORD");
+                WebClient webClient = new WebClient();
+                webClient.Credentials = new System.Net.NetworkCredential("autoupdater", "UPDATE_SERVER_PASSWORD");
 
-                _webClient.DownloadProgressChanged += new DownloadProgressChangedEventHandler(wc_DownloadProgressChanged);
-                _webClient.DownloadFileCompleted += new System.ComponentModel.AsyncCompletedEventHandler(wc_DownloadFileCompleted);
+                webClient.DownloadProgressChanged += new DownloadProgressChangedEventHandler(wc_DownloadProgressChanged);
+                webClient.DownloadFileCompleted += new System.ComponentModel.AsyncCompletedEventHandler(wc_DownloadFileCompleted);
 
 
                 if (!Directory.Exists(Path.GetDirectoryName(localFile)))
                     Directory.CreateDirectory(Path.GetDirectoryName(localFile));
-                _webClient.DownloadFileAsync(new Uri(uri), localFile);
+                webClient.DownloadFileAsync(new Uri(uri), localFile);
             }
             catch (Exception ex)
             {
