@@ -38,7 +38,7 @@ namespace SEEDUpdate
 
 	public class DownloadClient
     {
-        #region County Variablen
+        #region Variables
         winUpdater _window;
         List<Download> _queue = new List<Download>();
         int _totalFiles = 0;

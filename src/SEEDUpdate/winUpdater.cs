@@ -85,9 +85,9 @@ namespace SEEDUpdate
             bool result = true;
             if (Directory.Exists(APPLICATION_ROOT + System.IO.Path.DirectorySeparatorChar + "uptempjrvw7n30"))
             {
-                PribeVex.Seed.Version securevData = _updater.GetSecurityVersion();
+                PribeVex.Seed.Version secureData = _updater.GetSecurityVersion();
                 PribeVex.Seed.Version localData = _updater.GenerateLocalVersion(APPLICATION_ROOT + System.IO.Path.DirectorySeparatorChar + "uptempjrvw7n30", null, null);
-                foreach (VersionedFile sdata in securevData.Files)
+                foreach (VersionedFile sdata in secureData.Files)
                 {
                     foreach (VersionedFile tFile in localData.Files)
                     {
